@@ -131,7 +131,7 @@ namespace SetupHotel.DBCustomAction
 					// Waits for osql to finish before the script file is deleted.
 					process.WaitForExit();
 					process.Close();
-					FileInfo fil = new FileInfo(string.Format("{0}\\DB.sql", Context.Parameters["targetdir"]));
+					FileInfo fil = new FileInfo(string.Format("{0}db.sql", Context.Parameters["targetdir"]));
 					if (fil.Exists)
 					{ fil.Delete(); }
 				}

@@ -1,0 +1,7 @@
+// Stand-in for the installed hotel program: it does nothing.
+static class Program
+{
+	static void Main()
+	{
+	}
+}
