@@ -50,7 +50,8 @@ public static class SqlServer
 				do
 				{
 					header = Read(stream, 8);
-					message.Write(Read(stream, (header[2] << 8 | header[3]) - 8), 0, (header[2] << 8 | header[3]) - 8);
+					byte[] payload = Read(stream, (header[2] << 8 | header[3]) - 8);
+					message.Write(payload, 0, payload.Length);
 				}
 				while ((header[1] & 1) == 0);
 				MemoryStream reply = new MemoryStream();
@@ -69,29 +70,29 @@ public static class SqlServer
 					byte[] data = message.ToArray();
 					int start = data[0] | data[1] << 8 | data[2] << 16 | data[3] << 24;
 					string sql = Encoding.Unicode.GetString(data, start, data.Length - start);
-					Match create = Regex.Match(sql, @"^\s*create\s+database\s+\[((?:[^\]]|\]\])*)\]\s*$", RegexOptions.IgnoreCase);
-					Match use = Regex.Match(sql, @"^\s*use\s+\[((?:[^\]]|\]\])*)\]\s*$", RegexOptions.IgnoreCase);
-					string name = (create.Success ? create : use).Groups[1].Value.Replace("]]", "]");
+					Match match = Regex.Match(sql, @"^\s*(create\s+database|use)\s+\[((?:[^\]]|\]\])*)\]\s*$", RegexOptions.IgnoreCase);
+					bool create = match.Groups[1].Value.Length > 3;
+					string name = match.Groups[2].Value.Replace("]]", "]");
 					string file = Path.Combine(folder, name + ".sql");
-					if (create.Success && File.Exists(file))
+					if (!match.Success)
+					{
+						File.AppendAllText(Path.Combine(folder, database + ".sql"), sql + "\n");
+					}
+					else if (create && File.Exists(file))
 					{
 						status = Error(writer, 1801, "Database '" + name + "' already exists.");
 					}
-					else if (create.Success)
+					else if (create)
 					{
 						File.WriteAllText(file, "");
 					}
-					else if (use.Success && name != "master" && !File.Exists(file))
+					else if (name != "master" && !File.Exists(file))
 					{
 						status = Error(writer, 911, "Database '" + name + "' does not exist.");
 					}
-					else if (use.Success)
-					{
-						database = name;
-					}
 					else
 					{
-						File.AppendAllText(Path.Combine(folder, database + ".sql"), sql + "\n");
+						database = name;
 					}
 				}
 				if (header[0] != 0x12)
