@@ -42,12 +42,12 @@ namespace SetupHotel.DBCustomAction
 		{
 			SqlConnection Conn = new SqlConnection(conn);
 			SqlCommand Cmd = new SqlCommand(Sql, Conn);
-			// The connection is opened before ChangeDatabase; the finally block closes it even if
-			// the command throws.
+			// The connection is opened before the try; the finally block closes it even if
+			// ChangeDatabase or the command throws.
 			Cmd.Connection.Open();
-			Cmd.Connection.ChangeDatabase(DatabaseName);
 			try
 			{
+				Cmd.Connection.ChangeDatabase(DatabaseName);
 				Cmd.ExecuteNonQuery();
 			}
 			finally
@@ -120,7 +120,7 @@ namespace SetupHotel.DBCustomAction
 					process.StartInfo.FileName = "osql.exe";
 					// The placeholders are out of order on purpose: {4} is the database name and
 					// {3} is the script path.
-					process.StartInfo.Arguments = string.Format(" -U {0} -P {1} -S {2} -d {4} -i {3}",
+					process.StartInfo.Arguments = string.Format(" -U {0} -P {1} -S {2} -d {4} -i {3} -b",
 							   QuoteArgument(Context.Parameters["user"]),
 							   QuoteArgument(Context.Parameters["pwd"]),
 							   QuoteArgument(Context.Parameters["server"]),
@@ -128,8 +128,11 @@ namespace SetupHotel.DBCustomAction
 							   QuoteArgument(Context.Parameters["dbname"]));
 					process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 					process.Start();
-					// Waits for osql to finish before the script file is deleted.
+					// Waits for osql to finish before the script file is deleted; with -b osql
+					// exits non-zero on an error, and the script is kept.
 					process.WaitForExit();
+					if (process.ExitCode != 0)
+					{ throw new InstallException("osql.exe执行db.sql失败"); }
 					process.Close();
 					FileInfo fil = new FileInfo(string.Format("{0}db.sql", Context.Parameters["targetdir"]));
 					if (fil.Exists)

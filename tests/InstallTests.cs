@@ -78,6 +78,9 @@ public class InstallTests
 		Assert.False(File.Exists(Target + "db.sql"));
 		File.Copy("hotel.Win.exe.config", Target + "hotel.Win.exe.config", true);
 		Assert.Contains("already exists", Assert.Throws<SqlException>(() => Install("1", "a]b\"c")).Message);
+		File.WriteAllText(Target + "db.sql", "use [missing]");
+		Assert.Throws<InstallException>(() => Install("1", "other"));
+		Assert.True(File.Exists(Target + "db.sql"));
 		Assert.Equal(File.ReadAllText("hotel.Win.exe.config"), File.ReadAllText(Target + "hotel.Win.exe.config"));
 	}
 }

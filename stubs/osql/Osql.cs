@@ -1,4 +1,5 @@
 // Stand-in for SQL Server's osql.exe: runs the script -i in database -d, batch by batch, split at lines that hold only GO.
+// On an SQL error it prints the message and goes on; with -b it exits with code 1.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -10,9 +11,9 @@ public static class Osql
 	public static void Main(string[] args)
 	{
 		Dictionary<string, string> options = new Dictionary<string, string>();
-		for (int i = 0; i + 1 < args.Length; i += 2)
+		for (int i = 0; i < args.Length; i++)
 		{
-			options[args[i]] = args[i + 1];
+			options[args[i]] = args[i] == "-b" ? "" : args[++i];
 		}
 		SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
 		builder.DataSource = options["-S"];
@@ -34,6 +35,10 @@ public static class Osql
 				catch (SqlException ex)
 				{
 					Console.WriteLine(ex.Message);
+					if (options.ContainsKey("-b"))
+					{
+						Environment.Exit(1);
+					}
 				}
 			}
 		}
