@@ -153,9 +153,8 @@ namespace SetupHotel.DBCustomAction
 				bool modified = false;
 				// Only add elements whose name is hotelEntities or hotelEntitiesThread are
 				// rewritten; the Thread entry uses a pool maximum of 50 instead of 100.
-				foreach (XmlNode selectNode in xmldoc["configuration"]["connectionStrings"])
+				foreach (XmlNode XNode in xmldoc["configuration"]["connectionStrings"])
 				{
-					XmlNode XNode = selectNode;
 					if (XNode.Name == "add")
 					{
 						// GetNamedItem("name") returns null when the attribute is missing, so an
@@ -174,9 +173,8 @@ namespace SetupHotel.DBCustomAction
 						}
 					}
 				}
-				foreach (XmlNode selectNode in xmldoc["configuration"]["log4net"])
+				foreach (XmlNode XNode in xmldoc["configuration"]["log4net"])
 				{
-					XmlNode XNode = selectNode;
 					if (XNode.Name == "add")
 					{
 						if (XNode.Attributes.GetNamedItem("name").Value == "hotelEntities")
@@ -196,9 +194,8 @@ namespace SetupHotel.DBCustomAction
 
 				// This expects the first appender under log4net to hold the connectionString
 				// element; the value is a plain ADO.NET string, not an entity string.
-				foreach (XmlNode selectNode in xmldoc["configuration"]["log4net"]["appender"])
+				foreach (XmlNode XNode in xmldoc["configuration"]["log4net"]["appender"])
 				{
-					XmlNode XNode = selectNode;
 					if (XNode.Name == "connectionString")
 					{
 						XmlNode att = XNode.Attributes.GetNamedItem("value");
